@@ -5,6 +5,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using OnTogetherMods.Shared;
 using ManagedDoom;
+using EventType = UnityEngine.EventType;
 
 namespace DoomTogether
 {
@@ -514,7 +515,7 @@ namespace DoomTogether
         {
             if (S.ShowIcon.Value)
             {
-                IconBar.State state = _open ? IconBar.State.Active : IconBar.State.Normal;
+                IconBar.State state = _open ? IconBar.State.Open : IconBar.State.Plain;
                 IconBar.Click click = IconBar.Draw(
                     PanelId, 85, Icon.Pixels, state, "Doom Together", S.WindowKey.Value);
                 if (click == IconBar.Click.Left)

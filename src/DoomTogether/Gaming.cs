@@ -6,6 +6,7 @@ using BepInEx.Configuration;
 using HarmonyLib;
 using MapSystems;
 using UnityEngine;
+using FocusType = MapSystems.FocusType;
 
 namespace DoomTogether;
 
@@ -111,7 +112,7 @@ internal static class Gaming
     {
         if (tasks.IsWriting) return "you're typing";
         if (focus.IsSelectorOpened) return "the focus menu is open";
-        if (tasks.LockState != LockState.NONE) return "a game window is open";
+        if (tasks.LockState != LockState.None) return "a game window is open";
         if (NetworkSingleton<BasketBallManager>.I.IsInBasketBallCourtColorful) return "you're on the basketball court";
         if (MonoSingleton<FishingManager>.I.FishingState != FishingState.NONE) return "you're fishing";
         if (movement.IsAnimation) return "you're in the middle of an animation";
