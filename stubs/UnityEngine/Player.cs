@@ -150,11 +150,19 @@ namespace UnityEngine.StandIn
         {
             var matrix = GUI.matrix;
             var inverse = matrix.inverse;
+            // The 2D part of the inverse, taken once: local = origin + px * right + py * down.
+            Vector2 origin = inverse.MultiplyPoint3x4(Vector3.zero);
+            var right = (Vector2)inverse.MultiplyPoint3x4(new Vector3(1, 0, 0)) - origin;
+            var down = (Vector2)inverse.MultiplyPoint3x4(new Vector3(0, 1, 0)) - origin;
             var box = Bounds(rect, matrix);
-            for (var py = (int)Math.Max(0, box.y); py < Math.Min(Screen.height, box.yMax); py++)
-            for (var px = (int)Math.Max(0, box.x); px < Math.Min(Screen.width, box.xMax); px++)
+            int top = (int)Math.Max(0, box.y), bottom = (int)Math.Min(Screen.height, box.yMax);
+            int left = (int)Math.Max(0, box.x), end = (int)Math.Min(Screen.width, box.xMax);
+            for (var py = top; py < bottom; py++)
+            for (var px = left; px < end; px++)
             {
-                Vector2 local = inverse.MultiplyPoint3x4(new Vector3(px + 0.5f, py + 0.5f, 0));
+                var local = new Vector2(
+                    origin.x + (px + 0.5f) * right.x + (py + 0.5f) * down.x,
+                    origin.y + (px + 0.5f) * right.y + (py + 0.5f) * down.y);
                 if (!rect.Contains(local)) continue;
                 var tx = Math.Min(texture.width - 1, (int)((local.x - rect.x) / rect.width * texture.width));
                 // The last row of a texture is its top.
