@@ -61,7 +61,7 @@ namespace BepInEx.Configuration
             }
         }
 
-        internal override string Text => Convert.ToString(_value, CultureInfo.InvariantCulture);
+        internal override string Text => _value is bool b ? (b ? "true" : "false") : Convert.ToString(_value, CultureInfo.InvariantCulture);
     }
 
     public sealed class ConfigFile
