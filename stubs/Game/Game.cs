@@ -106,9 +106,12 @@ public sealed class PlayerFocusController : MonoBehaviour
     /// <summary>What the last SetFocus sat down with.</summary>
     public FocusType SittingType;
     public int SittingOrdinal = -1;
+    // The plug-in sets these through reflection, by name.
+#pragma warning disable CS0649
     private bool _isFocusChange;
     private List<FocusType> _simpledFocusTypes = new List<FocusType>();
     private int _currentFocusMainIndex;
+#pragma warning restore CS0649
 
     private bool IsFocusable() => Focusable;
 

@@ -271,10 +271,15 @@ public class JobTests
         world.Tap(KeyCode.Space);
         Assert.True(world.Loudness(60) > 0.01f);
 
+        // DOOM's menu sound holds still too.
+        world.Tap(KeyCode.Escape);
+        world.Frames(3);
         world.Click(Outside.x, Outside.y);
         Assert.True(world.Shows("<b>Click to play</b>"));
+        Assert.False(Play.Playing("DSSWTCHN"));
         Assert.Equal(0f, world.Loudness(30));
         world.Click(300, 300);
+        Assert.True(Play.Playing("DSSWTCHN"));
         Assert.True(world.Loudness(30) > 0.01f);
         world.Click(Play.DemonIcon.x, Play.DemonIcon.y);
         Assert.Equal(0f, world.Loudness(30));
