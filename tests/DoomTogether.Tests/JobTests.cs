@@ -35,8 +35,13 @@ public class JobTests
         var world = Play.Load();
         world.Click(Play.DemonIcon.x, Play.DemonIcon.y);
         Assert.True(world.Shows(Play.Title));
+        // The game's UI under the window, 656 by 530 at (20, 20), takes no clicks.
+        world.Frames(1);
+        var blocker = Object.FindObjectsOfType<RectTransform>().Single(r => r.transform.parent?.gameObject.name == "OnTogetherMods DoomTogether ClickBlocker");
+        Assert.Equal((new Vector2(20, 530), new Vector2(656, 530)), (blocker.anchoredPosition, blocker.sizeDelta));
         world.Click(Play.DemonIcon.x, Play.DemonIcon.y);
         Assert.False(world.Shows(Play.Title));
+        Assert.False(blocker.gameObject.activeInHierarchy);
 
         SceneManager.LoadScene(1);
         world.Click(Play.DemonIcon.x, Play.DemonIcon.y);
