@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using System.Text;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -44,10 +43,9 @@ while ((line = Console.ReadLine()) != null)
             case "wav": WriteWav(words[1], player.Samples); Console.WriteLine($"Saved {words[1]}"); break;
             case "state":
                 var input = world.Input;
-                var uv = (Vector2)typeof(QuadPainterGPU).GetField("previousUV", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(world.Painter);
                 Console.WriteLine($"IsCancelInputs={world.Tasks.IsCancelInputs()} EnterKeyDown={input.EnterKeyDown} EnterKeyUp={input.EnterKeyUp} " +
                     $"IsMouseButton0Down={input.IsMouseButton0Down} IsMouseButton1={input.IsMouseButton1} IsMouseButton1Up={input.IsMouseButton1Up} " +
-                    $"previousUV={uv} sitting={world.Focus.IsFocus}");
+                    $"previousUV={world.PreviousUV} sitting={world.Focus.IsFocus}");
                 break;
             case "quit":
                 UnityEngine.Object.Destroy(world.Loader);

@@ -2,6 +2,7 @@
 // objects with a standing character, and the plug-in loaded as BepInEx would, on the stand-ins.
 using System;
 using System.IO;
+using System.Reflection;
 using BepInEx;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -50,6 +51,10 @@ public sealed class World
     public PlayerFocusController Focus { get; }
     public PlayerMovementController Movement { get; }
     public GameObject Loader { get; private set; }
+
+    /// <summary>The painter's last stroke point, which the game keeps private.</summary>
+    public Vector2 PreviousUV => (Vector2)typeof(QuadPainterGPU)
+        .GetField("previousUV", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Painter);
 
     /// <summary>As BepInEx does: the plug-in on a GameObject of its own, so its Awake runs.</summary>
     public void LoadPlugin()

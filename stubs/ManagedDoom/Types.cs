@@ -52,7 +52,6 @@ namespace ManagedDoom
         public const byte Attack = 1;
         public const byte Use = 2;
         public const byte Change = 4;
-        public const byte WeaponMask = 8 + 16 + 32;
         public const int WeaponShift = 3;
     }
 

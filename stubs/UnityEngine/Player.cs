@@ -117,7 +117,7 @@ namespace UnityEngine.StandIn
 
             var frames = (int)Math.Round(AudioSettings.outputSampleRate * DeltaTime);
             var mix = new float[frames * 2];
-            foreach (var source in GameObject.All.ToList().SelectMany(o => o.Components.OfType<AudioSource>()).ToList())
+            foreach (var source in Object.FindObjectsOfType<AudioSource>())
             {
                 if (!Runs(source) || !source.isPlaying) continue;
                 var data = source.Mix(frames);
@@ -128,8 +128,7 @@ namespace UnityEngine.StandIn
             Samples.AddRange(mix);
         }
 
-        private static List<MonoBehaviour> Live() =>
-            GameObject.All.ToList().SelectMany(o => o.Components.OfType<MonoBehaviour>()).ToList();
+        private static MonoBehaviour[] Live() => Object.FindObjectsOfType<MonoBehaviour>();
 
         private static bool Runs(Behaviour b) => b && b.enabled && b.gameObject.activeInHierarchy;
 

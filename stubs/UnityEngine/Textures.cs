@@ -51,7 +51,6 @@ namespace UnityEngine
 
         public void SetPixel(int x, int y, Color color) => Pixels[y * width + x] = color;
         public Color32 GetPixel32(int x, int y) => Pixels[y * width + x];
-        public Color32[] GetPixels32() => (Color32[])Pixels.Clone();
         public void SetPixels32(Color32[] colors) => Array.Copy(colors, Pixels, Pixels.Length);
 
         /// <summary>RGBA32 bytes, four a pixel, bottom row first.</summary>

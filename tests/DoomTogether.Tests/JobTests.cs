@@ -330,7 +330,7 @@ public class JobTests
         world.Player.PressMouse();
         world.Frames(2);
         Assert.False(world.Input.IsMouseButton0Down);
-        Assert.Equal(-1f, PreviousUV(world).x);
+        Assert.Equal(-1f, world.PreviousUV.x);
         world.Player.ReleaseMouse();
 
         world.Player.MoveMouse(Outside.x, Outside.y);
@@ -338,16 +338,13 @@ public class JobTests
         world.Player.PressMouse();
         world.Frames(1);
         Assert.True(world.Input.IsMouseButton0Down);
-        Assert.Equal(Outside.x / 1920, PreviousUV(world).x, 3);
+        Assert.Equal(Outside.x / 1920, world.PreviousUV.x, 3);
         world.Player.ReleaseMouse();
         world.Player.Press(KeyCode.Return);
         world.Frames(1);
         Assert.True(world.Input.EnterKeyDown);
         Assert.False(world.Tasks.IsCancelInputs());
     }
-
-    private static Vector2 PreviousUV(World world) => (Vector2)typeof(QuadPainterGPU)
-        .GetField("previousUV", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(world.Painter);
 
     [Fact]
     public void LeavingTheWorldOrQuittingDoomClosesTheWindow()

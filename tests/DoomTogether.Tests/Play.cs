@@ -64,7 +64,6 @@ internal static class Play
     /// <summary>The first place, from the top left, showing the demon's red, if any.</summary>
     public static Vector2? Demon(this World world)
     {
-        var image = world.Player.ScreenImage;
         for (var y = 0; y < Screen.height; y++)
         for (var x = 0; x < Screen.width; x++)
         {
