@@ -685,7 +685,6 @@ namespace DoomTogether
             float left = Mathf.Max(screen.x + Pad, Mathf.Min(right, screen.xMax - Pad) - width);
             Rect panel = new Rect(left, screen.y + Pad, width, HeaderHeight - 2 + 2 * Pad);
             GUI.Box(panel, GUIContent.none, _boxStyle);
-            GUI.Box(panel, GUIContent.none, _boxStyle);
             Rect inner = new Rect(panel.x + Pad, panel.y + Pad, width - 2 * Pad, HeaderHeight - 2);
             GUI.Label(new Rect(inner.x, inner.y, 62, inner.height), "Volume", _titleStyle);
             int value = Mathf.RoundToInt(
@@ -739,7 +738,6 @@ namespace DoomTogether
             GUI.DrawTexture(screen, _shade);
 
             // Everything in proportion to the screen, laid out for 640 by 480.
-            GUI.DrawTexture(screen, _shade);
             // For example, the small screen is 300 high, so scale is 0.625 and 15 × 0.625 rounds
             // to 9. The floor lifts it to 10, making a row 15.
             float scale = screen.height / 480f;
