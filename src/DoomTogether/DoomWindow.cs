@@ -35,7 +35,7 @@ namespace DoomTogether
                 { "Shift (hold)", "Walk" },
                 { "1 - 7", "Weapons" },
                 { "Tab", "Map" },
-                { $"-  /  =", "View size / zoom" }
+                { "-  /  =", "View size / zoom" }
             };
         private static readonly string[,] MenuKeys =
             {
@@ -517,7 +517,7 @@ namespace DoomTogether
             {
                 IconBar.State state = _open ? IconBar.State.Open : IconBar.State.Plain;
                 IconBar.Click click = IconBar.Draw(
-                    PanelId, 85, Icon.Pixels, state, "Doom Together", S.WindowKey.Value);
+                    PanelId, IconBar.DoomTogetherOrder, Icon.Pixels, state, "Doom Together", S.WindowKey.Value);
                 if (click == IconBar.Click.Left)
                 {
                     _iconClicked = true;
