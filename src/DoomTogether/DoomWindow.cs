@@ -586,10 +586,9 @@ namespace DoomTogether
             GUI.Box(position, GUIContent.none, _boxStyle);
             float left = position.x + Pad;
             float top = position.y + Pad;
-            float right = position.xMax - Pad;
 
             // Right-aligned buttons, each as wide as its label needs.
-            float rightEdge = right;
+            float rightEdge = position.xMax - Pad;
             // Buttons are laid out right to left; each returns the right edge for the next one.
             rightEdge = HeaderButton(rightEdge, top, "X", Close);
             rightEdge = HeaderButton(rightEdge, top, SizeLabel(S.Size.Value),

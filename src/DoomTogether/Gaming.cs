@@ -89,8 +89,8 @@ internal static class Gaming
         // the main index points into this list.
         var simpled = new List<FocusType>();
         // For types A, B, A, C this gives A, B, C, and A's main index is 0.
-        foreach (var type0 in types)
-            if (!simpled.Contains(type0)) simpled.Add(type0);
+        foreach (var slotType in types)
+            if (!simpled.Contains(slotType)) simpled.Add(slotType);
 
         // The focus state is put in place before SetFocus is called: no seat area, no pending
         // change, and the console's type as the main type.
