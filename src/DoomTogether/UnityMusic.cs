@@ -227,7 +227,7 @@ internal sealed class UnityMusic : IMusic, IDisposable
             var decoder = _current;
             if (decoder == null || Frozen)
             {
-                System.Array.Clear(data, 0, data.Length);
+                Array.Clear(data, 0, data.Length);
                 return;
             }
 
@@ -250,7 +250,7 @@ internal sealed class UnityMusic : IMusic, IDisposable
                 // A track that throws is dropped, and silence follows until the next track is
                 // started.
                 _current = null;
-                System.Array.Clear(data, 0, data.Length);
+                Array.Clear(data, 0, data.Length);
                 return;
             }
 

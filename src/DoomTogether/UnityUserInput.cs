@@ -11,7 +11,7 @@ namespace DoomTogether
     internal sealed class UnityUserInput : IUserInput
     {
         // Unity KeyCode -> engine DoomKey, built once.
-        public static readonly System.Collections.Generic.KeyValuePair<UnityEngine.KeyCode, DoomKey>[] Keys = BuildKeys();
+        public static readonly KeyValuePair<KeyCode, DoomKey>[] Keys = BuildKeys();
 
         /// <summary>
         /// The movement and weapon bits come only from keys passed to SetPressed; the mouse members
@@ -211,9 +211,9 @@ namespace DoomTogether
         /// <summary>
         /// This relies on KeyCode and DoomKey letters and digits being consecutive in each enum.
         /// </summary>
-        private static KeyValuePair<UnityEngine.KeyCode, DoomKey>[] BuildKeys()
+        private static KeyValuePair<KeyCode, DoomKey>[] BuildKeys()
         {
-            var keys = new List<KeyValuePair<UnityEngine.KeyCode, DoomKey>>();
+            var keys = new List<KeyValuePair<KeyCode, DoomKey>>();
             for (int i = 0; i < 26; i++)
             {
                 Map(KeyCode.A + i, DoomKey.A + i, keys);
@@ -265,9 +265,9 @@ namespace DoomTogether
             return keys.ToArray();
         }
 
-        private static void Map(UnityEngine.KeyCode unity, DoomKey doom, List<KeyValuePair<UnityEngine.KeyCode, DoomKey>> keys)
+        private static void Map(KeyCode unity, DoomKey doom, List<KeyValuePair<KeyCode, DoomKey>> keys)
         {
-            keys.Add(new KeyValuePair<UnityEngine.KeyCode, DoomKey>(unity, doom));
+            keys.Add(new KeyValuePair<KeyCode, DoomKey>(unity, doom));
         }
     }
 }

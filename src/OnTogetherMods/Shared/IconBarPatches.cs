@@ -18,7 +18,7 @@ namespace OnTogetherMods.Shared
             private static System.Action<InputManager, bool> _setMouse0Down;
             private static System.Action<InputManager, bool> _setMouse1;
             private static System.Action<InputManager, bool> _setMouse1Up;
-            private static HarmonyLib.AccessTools.FieldRef<QuadPainterGPU, Vector2> _previousUV;
+            private static AccessTools.FieldRef<QuadPainterGPU, Vector2> _previousUV;
             private static bool _leftOnBar;
             private static bool _rightOnBar;
 
