@@ -329,7 +329,7 @@ namespace OnTogetherMods.Shared
             {
                 object hiddenUntil = AppDomain.CurrentDomain.GetData(HiddenKey);
                 // A missing or non-int value means the row isn't hidden.
-                return hiddenUntil is int ? Time.frameCount <= (int)hiddenUntil : false;
+                return hiddenUntil is int until && Time.frameCount <= until;
             }
         }
 

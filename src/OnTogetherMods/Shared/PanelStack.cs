@@ -35,7 +35,7 @@ namespace OnTogetherMods.Shared
             {
                 object hiddenUntil = AppDomain.CurrentDomain.GetData(HiddenKey);
                 // A missing or non-int value means the panels show.
-                return hiddenUntil is int ? Time.frameCount <= (int)hiddenUntil : false;
+                return hiddenUntil is int until && Time.frameCount <= until;
             }
         }
 
