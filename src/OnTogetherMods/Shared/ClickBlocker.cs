@@ -20,13 +20,8 @@ namespace OnTogetherMods.Shared
             // The highest sorting order, above the game's canvases.
             canvas.sortingOrder = 32767;
             _blocker.AddComponent<GraphicRaycaster>();
-            GameObject area = new GameObject("Area", typeof(RectTransform), typeof(CanvasRenderer), typeof(Image));
-            area.transform.SetParent(_blocker.transform, false);
-            area.GetComponent<Image>().color = Color.clear;
-            _area = (RectTransform)area.transform;
-            _area.anchorMin = Vector2.zero;
-            _area.anchorMax = Vector2.zero;
-            _area.pivot = Vector2.zero;
+            // The same clear area at the canvas's bottom left as the row's.
+            _area = IconBar.AddArea(_blocker.transform, "Area");
             _blocker.SetActive(false);
         }
 

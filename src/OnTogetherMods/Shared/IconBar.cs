@@ -1797,7 +1797,7 @@ namespace OnTogetherMods.Shared
             return blocker;
         }
 
-        private static RectTransform AddArea(Transform parent, string name)
+        internal static RectTransform AddArea(Transform parent, string name)
         {
             GameObject area = new GameObject(name, typeof(RectTransform), typeof(CanvasRenderer), typeof(Image));
             area.transform.SetParent(parent, false);
