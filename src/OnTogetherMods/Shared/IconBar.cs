@@ -413,7 +413,7 @@ namespace OnTogetherMods.Shared
         /// Created on first use and stored in the app domain, so every copy of this file ends up
         /// with the same table.
         /// </summary>
-        private static Hashtable Table(string key)
+        internal static Hashtable Table(string key)
         {
             Hashtable table = AppDomain.CurrentDomain.GetData(key) as Hashtable;
             if (table == null)

@@ -62,12 +62,7 @@ namespace OnTogetherMods.Shared
         public static Rect Place(string id, int order, Vector2 size)
         {
             int frame = Time.frameCount;
-            Hashtable table = AppDomain.CurrentDomain.GetData(PanelsKey) as Hashtable;
-            if (table == null)
-            {
-                table = new Hashtable();
-                AppDomain.CurrentDomain.SetData(PanelsKey, table);
-            }
+            Hashtable table = IconBar.Table(PanelsKey);
             table[id] = new double[] { order, size.x, size.y, frame };
             List<KeyValuePair<string, double[]>> shown = new List<KeyValuePair<string, double[]>>();
             foreach (DictionaryEntry pair in table)
